@@ -51,6 +51,7 @@ namespace FontInstaller.Tests
             Assert.False(RegistryManager.HasRegisteredManager());
             Assert.Null(Registry.LocalMachine.OpenSubKey(@"SOFTWARE\PELSALIA"));
             Assert.Null(RunValue());
+            Directory.Delete(folder + "-run", true);
         }
 
         [Fact]
