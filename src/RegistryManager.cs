@@ -91,7 +91,7 @@ namespace FontUtility
             try
             {
                 startup = Registry.LocalMachine.OpenSubKey(RUN_KEY, true);
-                startup.DeleteValue("FontManager");
+                startup.DeleteValue("FontManager", false);
             }
             finally
             {

@@ -55,6 +55,18 @@ namespace FontInstaller.Tests
         }
 
         [Fact]
+        public void UnregisterWorksWhenStartupEntryWasRemoved()
+        {
+            RegistryManager.RegisterManager(@"C:\FontManager");
+            using (RegistryKey run = Registry.LocalMachine.OpenSubKey(RUN_KEY, true))
+                run.DeleteValue("FontManager");
+
+            RegistryManager.UnregisterManager();
+
+            Assert.False(RegistryManager.HasRegisteredManager());
+        }
+
+        [Fact]
         public void WithNothingRegisteredOnlyUnregisterFails()
         {
             ProcessManager.KillProcess("FontManager");
