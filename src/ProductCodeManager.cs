@@ -219,7 +219,7 @@ namespace FontUtility
             int[] asciiArray = new int[code.Length];
             for (int i = 0; i < asciiArray.Length; i++)
             {
-                asciiArray[i] = (int)code[i] % 32;
+                asciiArray[i] = code[i] % 32;
             }
 
             return asciiArray;
