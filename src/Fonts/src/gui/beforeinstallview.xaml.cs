@@ -11,7 +11,7 @@ namespace FontInstaller
             InitializeComponent();
         }
 
-        void Uninstall(System.Object sender, RoutedEventArgs e)
+        void Uninstall(object sender, RoutedEventArgs e)
         {
             var mainWindow = (MainWindow)Window.GetWindow(this);
             mainWindow.ChangeContent(new ManagerUninstallView());

@@ -11,7 +11,7 @@ namespace FontInstaller
             InitializeComponent();
         }
 
-        void Exit(System.Object sender, RoutedEventArgs e)
+        void Exit(object sender, RoutedEventArgs e)
         {
             if (MessageBox.Show("Windowsをすぐに再起動しますか？", "", MessageBoxButton.YesNo) != MessageBoxResult.Yes)
             {

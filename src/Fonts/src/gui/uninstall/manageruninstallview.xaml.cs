@@ -11,7 +11,7 @@ namespace FontInstaller
             InitializeComponent();
         }
 
-        void Uninstall(System.Object sender, RoutedEventArgs e)
+        void Uninstall(object sender, RoutedEventArgs e)
         {
             try
             {
@@ -37,7 +37,7 @@ namespace FontInstaller
             mainWindow.ChangeContent(new ManagerUninstallCompleteView());
         }
 
-        void Cancel(System.Object sender, RoutedEventArgs e)
+        void Cancel(object sender, RoutedEventArgs e)
         {
             var mainWindow = (MainWindow)Window.GetWindow(this);
             mainWindow.ChangeContent(new BeforeInstallView());
